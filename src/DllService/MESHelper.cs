@@ -20,7 +20,7 @@ namespace SydaDor.eMES.DLLService
         private OracleConnection connection;
         private StringBuilder sql = new StringBuilder();
         private List<string> sqls = new List<string>();
-        string ConnectionStrings = "Data Source=192.168.230.200/orcl;User ID=MES;PassWord=<password>;";
+        string ConnectionStrings = Environment.GetEnvironmentVariable("MES_CONNECTION") ?? "Data Source=192.168.230.200/orcl;User ID=MES;PassWord=<password>;";
         OracleCommand command = null;
 
         public MESHelper()
@@ -656,9 +656,9 @@ namespace SydaDor.eMES.DLLService
             else
             {
                 oErrMessage = "";
-                sql.Length = 0;
                 string mo;
                 GetRcardMOInfo(iSN, out mo, out oErrMessage);
+                sql.Length = 0;
 
                 sql.Append("begin ");
                 for (int i = 0; i < iTestDetail.Length; i++)
