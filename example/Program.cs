@@ -1,6 +1,7 @@
 // The station program's part: creates MESHelper and calls one of its public methods by name, late-bound as a
 // COM client calls through IDispatch. Usage: Example METHOD [INPUT ...]; a string[] input is one comma-separated argument.
-// Prints the return value, then each out value with its parameter's name; exits 0 on true, 1 on false, 2 on an unknown method.
+// Prints the return value, then each out value with its parameter's name; exits 0 on true, 1 on false,
+// 2 on an unknown method or without MES_CONNECTION (no run goes to the address written in MESHelper).
 using System;
 using System.Reflection;
 using SydaDor.eMES.DLLService;
