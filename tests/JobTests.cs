@@ -85,6 +85,10 @@ public class JobTests
         Assert.True(mes.SetTestDetail(sn, "PASS", line.SourceA, new[] { "3.3V", "ok:1" }, out err));
         Assert.Equal($"ITEM0 3.3V {line.Mo},ITEM1 ok:1 {line.Mo}", Line.Values("select std_class||' '||std_actualvalue||' '||std_makecode"
             + $" from steptestdetail where std_sn='{sn}' and std_testresult='PASS' order by std_class"));
+
+        Assert.False(mes.SetTestDetail("NO" + line.Tag, "PASS", line.SourceA, new[] { "3.3V" }, out err));
+        Assert.Equal($"序列号:NO{line.Tag} 未归属工单", err);
+        Assert.Equal("0", Line.Values($"select count(1) from steptestdetail where std_sn='NO{line.Tag}'"));
     }
 
     [Fact]
@@ -107,6 +111,11 @@ public class JobTests
         Assert.True(mes.SetStepFinish(line.Mo, line.SourceA, sn, "", "OK", line.Worker, "", out err), err);
         Assert.Equal($"{line.StepB} 1", Line.Values($"select ms_nextstepcode||' '||ms_status from makeserial where ms_sncode='{sn}'"));
         Assert.Equal("2", Line.Values($"select count(1) from makebad where mb_sncode='{sn}' and mb_status=-1"));
+
+        // an NG call gives its transaction's connection back: the next one opens no new session
+        string sessions = Line.Values("select count(1) from information_schema.processlist where user='mes'");
+        Assert.True(mes.SetPcbaData(line.NewSn("SN2"), line.SourceA, line.Worker, "NG", "E1", out err), err);
+        Assert.Equal(sessions, Line.Values("select count(1) from information_schema.processlist where user='mes'"));
     }
 
     [Fact]

@@ -6,6 +6,9 @@ using System.Data;
 using System.Threading;
 using Oracle.ManagedDataAccess.Client;
 
+// One test at a time, so that a test can count the database sessions open
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 class Line
 {
     static int nextId = new Random().Next(1, 1000000) * 1000;

@@ -657,7 +657,8 @@ namespace SydaDor.eMES.DLLService
             {
                 oErrMessage = "";
                 string mo;
-                GetRcardMOInfo(iSN, out mo, out oErrMessage);
+                if (!GetRcardMOInfo(iSN, out mo, out oErrMessage))
+                    return false;
                 sql.Length = 0;
 
                 sql.Append("begin ");
@@ -1107,6 +1108,10 @@ namespace SydaDor.eMES.DLLService
             {
                 tran.Rollback();
                 throw new Exception(e.Message);
+            }
+            finally
+            {
+                command.Connection.Dispose();
             }
             command.Dispose();
         }
