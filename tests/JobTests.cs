@@ -113,9 +113,10 @@ public class JobTests
         Assert.Equal("2", Line.Values($"select count(1) from makebad where mb_sncode='{sn}' and mb_status=-1"));
 
         // an NG call gives its transaction's connection back: the next one opens no new session
-        string sessions = Line.Values("select count(1) from information_schema.processlist where user='mes'");
+        string countSessions = "select count(1) from information_schema.processlist where user='mes'";
+        string sessions = Line.Values(countSessions);
         Assert.True(mes.SetPcbaData(line.NewSn("SN2"), line.SourceA, line.Worker, "NG", "E1", out err), err);
-        Assert.Equal(sessions, Line.Values("select count(1) from information_schema.processlist where user='mes'"));
+        Assert.Equal(sessions, Line.Values(countSessions));
     }
 
     [Fact]
