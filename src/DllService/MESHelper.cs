@@ -1045,37 +1045,37 @@ namespace SydaDor.eMES.DLLService
                 case "DELETE":
                     try
                     {
-                        result = (int)command.ExecuteNonQuery();
+                        result = command.ExecuteNonQuery();
                     }
                     catch (Exception e)
                     {
                         command.Connection = new OracleConnection(ConnectionStrings);
                         command.Connection.Open();
-                        result = (int)command.ExecuteNonQuery();
+                        result = command.ExecuteNonQuery();
                     }
                     break;
                 case "UPDATE":
                     try
                     {
-                        result = (int)command.ExecuteNonQuery();
+                        result = command.ExecuteNonQuery();
                     }
                     catch (Exception e)
                     {
                         command.Connection = new OracleConnection(ConnectionStrings);
                         command.Connection.Open();
-                        result = (int)command.ExecuteNonQuery();
+                        result = command.ExecuteNonQuery();
                     }
                     break;
                 case "INSERT":
                     try
                     {
-                        result = (int)command.ExecuteNonQuery();
+                        result = command.ExecuteNonQuery();
                     }
                     catch (Exception e)
                     {
                         command.Connection = new OracleConnection(ConnectionStrings);
                         command.Connection.Open();
-                        result = (int)command.ExecuteNonQuery();
+                        result = command.ExecuteNonQuery();
                     }
                     break;
             }
