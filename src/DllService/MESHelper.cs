@@ -74,9 +74,7 @@ namespace SydaDor.eMES.DLLService
         private bool CheckUserLogin(string iUserCode, string iPassWord, out string oErrorMessage)
         {
             oErrorMessage = "";
-            string sql = "";
-
-            sql = "select em_code from employee where em_code=:UserName and em_password =:PassWord";
+            string sql = "select em_code from employee where em_code=:UserName and em_password =:PassWord";
             DataTable dt = (DataTable)ExecuteSql(sql, "select", new object[] { iUserCode, iPassWord });
 
             if (dt.Rows.Count > 0)
@@ -179,7 +177,7 @@ namespace SydaDor.eMES.DLLService
             else
             {
                 oErrMessage = "";
-                string mo = "";
+                string mo;
                 GetRcardMOInfo(iSN, out mo, out oErrMessage);
                 string[] param = { iSN
                                  , mo
@@ -1119,7 +1117,7 @@ namespace SydaDor.eMES.DLLService
         private string UpdateByCondition(string TableName, string update, string condition)
         {
             string SQL = "update " + TableName + " set " + update + " where " + condition;
-            command = new OracleCommand(SQL, connection); ;
+            command = new OracleCommand(SQL, connection);
 
             Reconnect(command);
 
