@@ -501,7 +501,7 @@ namespace SydaDor.eMES.DLLService
                         }
                         else
                         {
-                            string[] paramerString = iErrCode.Split(',');
+                            string[] errCodes = iErrCode.Split(',');
 
                             sql.Length = 0;
                             sql.Append("insert into makebad(mb_id,mb_makecode,mb_mscode,mb_sncode,mb_inman,mb_indate,mb_stepcode");
@@ -511,9 +511,9 @@ namespace SydaDor.eMES.DLLService
                             sql.Append("sp_mothercode=ma_prodcode and sp_stepcode=ms_nextstepcode where ms_sncode='" + EscapeSqlValue(iSN) + "' and ms_makecode='" + EscapeSqlValue(iMakeCode) + "'");
 
                             System.Collections.Generic.List<string> SQLS = new System.Collections.Generic.List<string>();
-                            for (int i = 0; i < paramerString.Length; i++)
+                            for (int i = 0; i < errCodes.Length; i++)
                             {
-                                SQLS.Add(sql.ToString().Replace(":bc_code", "'" + EscapeSqlValue(paramerString[i]) + "'"));
+                                SQLS.Add(sql.ToString().Replace(":bc_code", "'" + EscapeSqlValue(errCodes[i]) + "'"));
                             }
 
                             this.ExecuteSQLTran(SQLS.ToArray());
