@@ -986,13 +986,13 @@ namespace SydaDor.eMES.DLLService
             }
         }
 
-        private object ExecuteSql(string SQL, string Type, params object[] names)
+        private object ExecuteSql(string SQL, string Type, params object[] values)
         {
             object result = null;
             command = new OracleCommand(SQL, connection);
             this.Reconnect(command);
             #region 设置参数
-            if (names.Length != 0)
+            if (values.Length != 0)
             {
                 string[] param = SQL.Split(':');
                 StringBuilder[] name = new StringBuilder[param.Length - 1];
@@ -1014,7 +1014,7 @@ namespace SydaDor.eMES.DLLService
                 }
                 for (int i = 0; i < name.Length; i++)
                 {
-                    command.Parameters.Add(new OracleParameter(name[i].ToString(), names[i]));
+                    command.Parameters.Add(new OracleParameter(name[i].ToString(), values[i]));
                 }
             }
             #endregion
